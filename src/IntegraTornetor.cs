@@ -132,6 +132,7 @@ namespace SELREVIK
                 Stream stream = webresponse.GetResponseStream();
                 StreamReader sr = new StreamReader(stream);
                 string sReturnString = sr.ReadToEnd();
+                webresponse.Close();
 
                 DataSet ds = new DataSet();
                 ds.ReadXml(new XmlTextReader(new StringReader(sReturnString)));
@@ -208,6 +209,7 @@ namespace SELREVIK
                 Stream stream = webresponse.GetResponseStream();
                 StreamReader sr = new StreamReader(stream);
                 string sReturnString = sr.ReadToEnd();
+                webresponse.Close();
                 
                 //
                 // Desserializa a mensagem e remove todas as referências de tags e prefixos inválidos
@@ -389,6 +391,7 @@ namespace SELREVIK
             Stream stream = webresponse.GetResponseStream();
             StreamReader sr = new StreamReader(stream);
             string sReturnString = sr.ReadToEnd();
+            webresponse.Close();
 
             //
             // Desserializa a mensagem e remove todas as referências de tags e prefixos inválidos
@@ -468,6 +471,7 @@ namespace SELREVIK
             Stream stream = webresponse.GetResponseStream();
             StreamReader sr = new StreamReader(stream);
             string sReturnString = sr.ReadToEnd();
+            webresponse.Close();
 
             //
             // Desserializa a mensagem e remove todas as referências de tags e prefixos inválidos
@@ -549,6 +553,7 @@ namespace SELREVIK
                 Stream stream = webresponse.GetResponseStream();
                 StreamReader sr = new StreamReader(stream);
                 string sReturnString = sr.ReadToEnd();
+                webresponse.Close();
 
                 //
                 // Desserializa a mensagem e remove todas as referências de tags e prefixos inválidos
@@ -638,6 +643,7 @@ namespace SELREVIK
                 Stream stream = webresponse.GetResponseStream();
                 StreamReader sr = new StreamReader(stream);
                 string sReturnString = sr.ReadToEnd();
+                webresponse.Close();
 
                 //
                 // Desserializa a mensagem e remove todas as referências de tags e prefixos inválidos
@@ -746,6 +752,7 @@ namespace SELREVIK
                 Stream stream = webresponse.GetResponseStream();
                 StreamReader sr = new StreamReader(stream);
                 string sReturnString = sr.ReadToEnd();
+                webresponse.Close();
 
                 //
                 // Desserializa a mensagem e remove todas as referências de tags e prefixos inválidos
@@ -834,6 +841,7 @@ namespace SELREVIK
                 Stream stream = webresponse.GetResponseStream();
                 StreamReader sr = new StreamReader(stream);
                 string sReturnString = sr.ReadToEnd();
+                webresponse.Close();
 
                 //
                 // Desserializa a mensagem e remove todas as referências de tags e prefixos inválidos
@@ -892,11 +900,11 @@ namespace SELREVIK
                        <soapenv:Header/>
                        <soapenv:Body>
                           <ser:enviarRemessaReserva soapenv:encodingStyle='http://schemas.xmlsoap.org/soap/encoding/'>
-                             <token xsi:type='xsd:string'>?</token>
-                             <flag_aceita_reserva xsi:type='xsd:string'>?</flag_aceita_reserva>
-                             <id_pedido_reserva xsi:type='xsd:int'>?</id_pedido_reserva>
-                             <nf_xml xsi:type='xsd:string'>?</nf_xml>
-                             <motivo_recusa xsi:type='xsd:string'>?</motivo_recusa>
+                             <token xsi:type='xsd:string'>" + Token + @"</token>
+                             <flag_aceita_reserva xsi:type='xsd:string'>" + flag_aceitar_reserva.ToString() + @"</flag_aceita_reserva>
+                             <id_pedido_reserva xsi:type='xsd:int'>" + Id_pedido_reserva.ToString() + @"</id_pedido_reserva>
+                             <nf_xml xsi:type='xsd:string'><![CDATA[" + nf_xml + @"]]></nf_xml>
+                             <motivo_recusa xsi:type='xsd:string'>" + motivo_recusa + @"</motivo_recusa>
                           </ser:enviarRemessaReserva>
                        </soapenv:Body>
                     </soapenv:Envelope>
@@ -926,6 +934,7 @@ namespace SELREVIK
                 Stream stream = webresponse.GetResponseStream();
                 StreamReader sr = new StreamReader(stream);
                 string sReturnString = sr.ReadToEnd();
+                webresponse.Close();
 
                 //
                 // Desserializa a mensagem e remove todas as referências de tags e prefixos inválidos
