@@ -62,7 +62,7 @@ namespace SqlServer
                     foreach (string statement in Split(tsql))
                         results.Add(Run(statement, parameters));
                 }
-                catch (Exception ex) when (ex is SqliteException || ex is FormatException || ex is InvalidCastException || ex is InvalidOperationException)
+                catch (Exception ex) when (ex is SqliteException || ex is InvalidOperationException)
                 {
                     error = ex.Message;
                 }

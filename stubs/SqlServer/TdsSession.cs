@@ -48,7 +48,16 @@ namespace SqlServer
                             case PreLogin: WritePreLogin(answer); break;
                             case Login7: WriteLogin(answer); break;
                             case SqlBatch: Execute(answer, Encoding.Unicode.GetString(message, Headers(message), message.Length - Headers(message)), null, false); break;
-                            case Rpc: ExecuteRpc(answer, new BinaryReader(new MemoryStream(message), Encoding.Unicode)); break;
+                            case Rpc:
+                                try
+                                {
+                                    ExecuteRpc(answer, new BinaryReader(new MemoryStream(message), Encoding.Unicode));
+                                }
+                                catch (NotSupportedException ex)
+                                {
+                                    WriteError(answer, ex.Message, DoneProc);
+                                }
+                                break;
                             case Attention: WriteDone(answer, Done, DoneAttention, 0); break;
                             default: WriteError(answer, "Unsupported TDS message type " + type, Done); break;
                         }
