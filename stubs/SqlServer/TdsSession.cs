@@ -12,10 +12,10 @@ namespace SqlServer
 {
     public class TdsSession
     {
-        private const byte SqlBatch = 0x01, Rpc = 0x03, Attention = 0x06, Login7 = 0x10, PreLogin = 0x12, Reply = 0x04;
-        private const byte IntN = 0x26, BitN = 0x68, FloatN = 0x6D, DecimalN = 0x6A, NumericN = 0x6C, DateTimeN = 0x6F, NVarChar = 0xE7, VarChar = 0xA7;
+        private const byte SqlBatch = 0x01, Rpc = 0x03, Login7 = 0x10, PreLogin = 0x12, Reply = 0x04;
+        private const byte IntN = 0x26, BitN = 0x68, FloatN = 0x6D, DecimalN = 0x6A, NumericN = 0x6C, DateTimeN = 0x6F, NVarChar = 0xE7;
         private const byte Done = 0xFD, DoneProc = 0xFE, DoneInProc = 0xFF;
-        private const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
+        private const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10;
         private const int PacketSize = 4096;
         // SQL_Latin1_General_CP1_CI_AS
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
@@ -58,7 +58,6 @@ namespace SqlServer
                                     WriteError(answer, ex.Message, DoneProc);
                                 }
                                 break;
-                            case Attention: WriteDone(answer, Done, DoneAttention, 0); break;
                             default: WriteError(answer, "Unsupported TDS message type " + type, Done); break;
                         }
                         Send(((MemoryStream)answer.BaseStream).ToArray());
@@ -212,10 +211,8 @@ namespace SqlServer
                     if (type == FloatN)
                         return length == 4 ? request.ReadSingle() : request.ReadDouble();
                     if (type == DateTimeN)
-                        return length == 4
-                            ? Epoch.AddDays(request.ReadUInt16()).AddMinutes(request.ReadUInt16())
-                            : Epoch.AddDays(request.ReadInt32()).AddMilliseconds(Math.Round(request.ReadUInt32() / 0.3));
-                    return length == 1 ? request.ReadByte() : length == 2 ? request.ReadInt16() : length == 4 ? request.ReadInt32() : (object)request.ReadInt64();
+                        return Epoch.AddDays(request.ReadInt32()).AddMilliseconds(Math.Round(request.ReadUInt32() / 0.3));
+                    return length == 4 ? request.ReadInt32() : (object)request.ReadInt64();
                 }
                 case DecimalN:
                 case NumericN:
@@ -232,14 +229,13 @@ namespace SqlServer
                     return new decimal(BitConverter.ToInt32(magnitude, 0), BitConverter.ToInt32(magnitude, 4), BitConverter.ToInt32(magnitude, 8), !positive, scale);
                 }
                 case NVarChar:
-                case VarChar:
                 {
                     ushort size = request.ReadUInt16();
                     request.ReadBytes(5);
                     byte[] bytes = size == 0xFFFF ? ReadPlp(request) : ReadShortValue(request);
                     if (bytes == null)
                         return null;
-                    return type == NVarChar ? Encoding.Unicode.GetString(bytes) : Encoding.Latin1.GetString(bytes);
+                    return Encoding.Unicode.GetString(bytes);
                 }
                 default:
                     throw new NotSupportedException("TDS type 0x" + type.ToString("X2") + " is not supported");
