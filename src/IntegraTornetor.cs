@@ -14,6 +14,7 @@ namespace SELREVIK
     using System.Xml.Serialization;
     using System.Xml.Linq;
     using System.Text;
+    using System.Security;
     using System.Linq;
     using System.Text.RegularExpressions;
     [Serializable]
@@ -105,14 +106,14 @@ namespace SELREVIK
                                <soapenv:Header/>
                                <soapenv:Body>
                                   <ser:login soapenv:encodingStyle='http://schemas.xmlsoap.org/soap/encoding/'>
-                                     <usuario xsi:type='xsd:string'>" + Login + @"</usuario>
-                                     <senha xsi:type='xsd:string'>" + Senha + @"</senha>
+                                     <usuario xsi:type='xsd:string'>" + SecurityElement.Escape(Login) + @"</usuario>
+                                     <senha xsi:type='xsd:string'>" + SecurityElement.Escape(Senha) + @"</senha>
                                   </ser:login>
                                </soapenv:Body>
                             </soapenv:Envelope>
                             ";
 
-                ASCIIEncoding encoding = new ASCIIEncoding();
+                UTF8Encoding encoding = new UTF8Encoding();
                 byte[] bytes = encoding.GetBytes(envelope);
 
                 webrequest.Method = "POST";
@@ -181,14 +182,14 @@ namespace SELREVIK
                        <soapenv:Header/>
                        <soapenv:Body>
                           <ser:pegarPedidos soapenv:encodingStyle='http://schemas.xmlsoap.org/soap/encoding/'>
-                             <token xsi:type='xsd:string'>" + Token + @"</token>
+                             <token xsi:type='xsd:string'>" + SecurityElement.Escape(Token) + @"</token>
                           </ser:pegarPedidos>
                        </soapenv:Body>
                     </soapenv:Envelope>";
 
                 //Configura Post Request
                 HttpWebRequest webrequest = (HttpWebRequest)WebRequest.Create(uri);
-                ASCIIEncoding encoding = new ASCIIEncoding();
+                UTF8Encoding encoding = new UTF8Encoding();
                 byte[] bytes = encoding.GetBytes(envelope);
 
                 webrequest.Method = "POST";
@@ -358,17 +359,17 @@ namespace SELREVIK
                                 <soapenv:Header/>
                                 <soapenv:Body>
                                     <ser:aceitarPedido soapenv:encodingStyle='http://schemas.xmlsoap.org/soap/encoding/'>
-                                        <token xsi:type='xsd:string'>" + Token + @"</token>
+                                        <token xsi:type='xsd:string'>" + SecurityElement.Escape(Token) + @"</token>
                                         <id_pedido_parcial xsi:type='xsd:int'>" + id_pedido_parcial.ToString() + @"</id_pedido_parcial>
-                                        <aceite xsi:type='xsd:string'>" + Aceite + @"</aceite>
+                                        <aceite xsi:type='xsd:string'>" + SecurityElement.Escape(Aceite) + @"</aceite>
                                         <num_pedido_distribuidora xsi:type='xsd:int'>" + numPedidoDistribuidor.ToString() + @"</num_pedido_distribuidora>
-                                        <motivo xsi:type='xsd:string'>" + Motivo + @"</motivo>
+                                        <motivo xsi:type='xsd:string'>" + SecurityElement.Escape(Motivo) + @"</motivo>
                                     </ser:aceitarPedido>
                                 </soapenv:Body>
                                 </soapenv:Envelope>";
 
             // Post 
-            ASCIIEncoding encoding = new ASCIIEncoding();
+            UTF8Encoding encoding = new UTF8Encoding();
             byte[] bytes = encoding.GetBytes(envelope);
 
             webrequest.Method = "POST";
@@ -438,17 +439,17 @@ namespace SELREVIK
                                    <soapenv:Header/>
                                    <soapenv:Body>
                                       <ser:recusarItens soapenv:encodingStyle='http://schemas.xmlsoap.org/soap/encoding/'>
-                                         <token xsi:type='xsd:string'>" + Token + @"</token>
+                                         <token xsi:type='xsd:string'>" + SecurityElement.Escape(Token) + @"</token>
                                          <id_pedido_parcial xsi:type='xsd:int'>" + id_pedido_parcial.ToString() + @"</id_pedido_parcial>
-                                         <codigo_ean xsi:type='xsd:string'>" + EAN + @"</codigo_ean>
-                                         <motivo xsi:type='xsd:string'>" + Motivo + @"</motivo>
+                                         <codigo_ean xsi:type='xsd:string'>" + SecurityElement.Escape(EAN) + @"</codigo_ean>
+                                         <motivo xsi:type='xsd:string'>" + SecurityElement.Escape(Motivo) + @"</motivo>
                                       </ser:recusarItens>
                                    </soapenv:Body>
                                 </soapenv:Envelope>
                                 ";
 
             // Post 
-            ASCIIEncoding encoding = new ASCIIEncoding();
+            UTF8Encoding encoding = new UTF8Encoding();
             byte[] bytes = encoding.GetBytes(envelope);
 
             webrequest.Method = "POST";
@@ -521,16 +522,16 @@ namespace SELREVIK
                        <soapenv:Header/>
                        <soapenv:Body>
                           <ser:informarEstoque soapenv:encodingStyle='http://schemas.xmlsoap.org/soap/encoding/'>
-                             <token xsi:type='xsd:string'>" + Token + @"</token>
-                             <cnpj xsi:type='xsd:string'>" + CNPJ + @"</cnpj>
-                             <itens xsi:type='xsd:string'>" + Itens + @"</itens>
+                             <token xsi:type='xsd:string'>" + SecurityElement.Escape(Token) + @"</token>
+                             <cnpj xsi:type='xsd:string'>" + SecurityElement.Escape(CNPJ) + @"</cnpj>
+                             <itens xsi:type='xsd:string'>" + SecurityElement.Escape(Itens) + @"</itens>
                           </ser:informarEstoque>
                        </soapenv:Body>
                     </soapenv:Envelope>
 ";
 
                 // Post 
-                ASCIIEncoding encoding = new ASCIIEncoding();
+                UTF8Encoding encoding = new UTF8Encoding();
                 byte[] bytes = encoding.GetBytes(envelope);
 
                 webrequest.Method = "POST";
@@ -611,16 +612,16 @@ namespace SELREVIK
                            <soapenv:Header/>
                            <soapenv:Body>
                               <ser:faturarPedido soapenv:encodingStyle='http://schemas.xmlsoap.org/soap/encoding/'>
-                                 <token xsi:type='xsd:string'>" + Token + @"</token>
+                                 <token xsi:type='xsd:string'>" + SecurityElement.Escape(Token) + @"</token>
                                  <id_pedido_parcial xsi:type='xsd:int'>" + id_pedido_parcial.ToString() + @"</id_pedido_parcial>
-                                 <nf_xml xsi:type='xsd:string'><![CDATA[" + XmlNF + @"]]></nf_xml>
+                                 <nf_xml xsi:type='xsd:string'><![CDATA[" + XmlNF?.Replace("]]>", "]]]]><![CDATA[>") + @"]]></nf_xml>
                               </ser:faturarPedido>
                            </soapenv:Body>
                         </soapenv:Envelope>
                         ";
 
                 // Post 
-                ASCIIEncoding encoding = new ASCIIEncoding();
+                UTF8Encoding encoding = new UTF8Encoding();
                 byte[] bytes = encoding.GetBytes(envelope);
 
                 webrequest.Method = "POST";
@@ -721,15 +722,15 @@ namespace SELREVIK
                            <soapenv:Header/>
                            <soapenv:Body>
                               <ser:faturarReserva soapenv:encodingStyle='http://schemas.xmlsoap.org/soap/encoding/'>
-                                 <token xsi:type='xsd:string'>" + Token + @"</token>
-                                 <nf_xml xsi:type='xsd:string'><![CDATA[" + XmlNF + @"]]></nf_xml>
+                                 <token xsi:type='xsd:string'>" + SecurityElement.Escape(Token) + @"</token>
+                                 <nf_xml xsi:type='xsd:string'><![CDATA[" + XmlNF?.Replace("]]>", "]]]]><![CDATA[>") + @"]]></nf_xml>
                               </ser:faturarReserva>
                            </soapenv:Body>
                         </soapenv:Envelope>
                         ";
 
                 // Post 
-                ASCIIEncoding encoding = new ASCIIEncoding();
+                UTF8Encoding encoding = new UTF8Encoding();
                 byte[] bytes = encoding.GetBytes(envelope);
 
                 webrequest.Method = "POST";
@@ -809,16 +810,16 @@ namespace SELREVIK
                                                <soapenv:Header/>
                                                <soapenv:Body>
                                                   <ser:entregarPedido soapenv:encodingStyle='http://schemas.xmlsoap.org/soap/encoding/'>
-                                                     <token xsi:type='xsd:string'>" + Token + @"</token>
+                                                     <token xsi:type='xsd:string'>" + SecurityElement.Escape(Token) + @"</token>
                                                      <id_pedido_parcial xsi:type='xsd:int'>" + id_pedido_parcial.ToString() + @"</id_pedido_parcial>
-                                                     <data_recebimento xsi:type='xsd:string'>" + data_recebimento + @"</data_recebimento>
-                                                     <recebido_por xsi:type='xsd:string'>" + recebido_por + @"</recebido_por>
+                                                     <data_recebimento xsi:type='xsd:string'>" + SecurityElement.Escape(data_recebimento) + @"</data_recebimento>
+                                                     <recebido_por xsi:type='xsd:string'>" + SecurityElement.Escape(recebido_por) + @"</recebido_por>
                                                   </ser:entregarPedido>
                                                </soapenv:Body>
                                             </soapenv:Envelope> ";
 
                 // Post 
-                ASCIIEncoding encoding = new ASCIIEncoding();
+                UTF8Encoding encoding = new UTF8Encoding();
                 byte[] bytes = encoding.GetBytes(envelope);
 
                 webrequest.Method = "POST";
@@ -900,18 +901,18 @@ namespace SELREVIK
                        <soapenv:Header/>
                        <soapenv:Body>
                           <ser:enviarRemessaReserva soapenv:encodingStyle='http://schemas.xmlsoap.org/soap/encoding/'>
-                             <token xsi:type='xsd:string'>" + Token + @"</token>
+                             <token xsi:type='xsd:string'>" + SecurityElement.Escape(Token) + @"</token>
                              <flag_aceita_reserva xsi:type='xsd:string'>" + flag_aceitar_reserva.ToString() + @"</flag_aceita_reserva>
                              <id_pedido_reserva xsi:type='xsd:int'>" + Id_pedido_reserva.ToString() + @"</id_pedido_reserva>
-                             <nf_xml xsi:type='xsd:string'><![CDATA[" + nf_xml + @"]]></nf_xml>
-                             <motivo_recusa xsi:type='xsd:string'>" + motivo_recusa + @"</motivo_recusa>
+                             <nf_xml xsi:type='xsd:string'><![CDATA[" + nf_xml?.Replace("]]>", "]]]]><![CDATA[>") + @"]]></nf_xml>
+                             <motivo_recusa xsi:type='xsd:string'>" + SecurityElement.Escape(motivo_recusa) + @"</motivo_recusa>
                           </ser:enviarRemessaReserva>
                        </soapenv:Body>
                     </soapenv:Envelope>
                         ";
 
                 // Post 
-                ASCIIEncoding encoding = new ASCIIEncoding();
+                UTF8Encoding encoding = new UTF8Encoding();
                 byte[] bytes = encoding.GetBytes(envelope);
 
                 webrequest.Method = "POST";

@@ -132,6 +132,8 @@ public class IntegraTornetorTests : IClassFixture<TornetorServiceFixture>
     {
         Assert.Equal("OK", integra.RecusarItens(token, 9001, "7890000000028", "Sem estoque").status);
         Assert.True(fixture.Service.Printed("Pedido 9001 item 7890000000028 recusado: Sem estoque"));
+        Assert.Equal("OK", integra.RecusarItens(token, 9001, "7890000000011", "Embalagem avariada, sem reposição").status);
+        Assert.True(fixture.Service.Printed("Pedido 9001 item 7890000000011 recusado: Embalagem avariada, sem reposição"));
 
         IntegraTornetorRecusarItens unknownEan = integra.RecusarItens(token, 9001, "7890000000035", "Sem estoque");
         Assert.Equal("ERRO", unknownEan.status);
@@ -150,6 +152,9 @@ public class IntegraTornetorTests : IClassFixture<TornetorServiceFixture>
     {
         Assert.Equal("OK", integra.FaturarPedido(token, 9002, "<nfeProc><NFe>123</NFe></nfeProc>").status);
         Assert.True(fixture.Service.Printed("Pedido 9002 faturado: <nfeProc><NFe>123</NFe></nfeProc>"));
+        string nfce = "<NFe><infNFeSupl><qrCode><![CDATA[https://nfce.example/qrcode?p=35261211222333000144|2|1]]></qrCode></infNFeSupl></NFe>";
+        Assert.Equal("OK", integra.FaturarPedido(token, 9002, nfce).status);
+        Assert.True(fixture.Service.Printed("Pedido 9002 faturado: " + nfce));
     }
 
     [Fact]
@@ -164,6 +169,8 @@ public class IntegraTornetorTests : IClassFixture<TornetorServiceFixture>
     {
         Assert.Equal("OK", integra.EntegrarPedido(token, 9002, "2026-12-12", "Maria Souza").status);
         Assert.True(fixture.Service.Printed("Pedido 9002 entregue em 2026-12-12 a Maria Souza"));
+        Assert.Equal("OK", integra.EntegrarPedido(token, 9002, "2026-12-13", "Souza & Filhos").status);
+        Assert.True(fixture.Service.Printed("Pedido 9002 entregue em 2026-12-13 a Souza & Filhos"));
     }
 
     [Fact]
@@ -183,6 +190,7 @@ public class IntegraTornetorTests : IClassFixture<TornetorServiceFixture>
         Assert.NotEqual("OK", login.status);
         Assert.Equal("Usuario ou senha invalidos", login.message);
         Assert.Null(login.Token);
+        Assert.Equal("Usuario ou senha invalidos", new IntegraTornetor().Login(TornetorServiceFixture.Usuario, "s3nha<&>").message);
     }
 
     [Fact]
@@ -209,8 +217,8 @@ public class IntegraTornetorTests : IClassFixture<TornetorServiceFixture>
     [Fact]
     public void FaturarPedidoRethrowsTheSoapFault()
     {
-        // "]]>" ends the CDATA early, so the service cannot read the envelope and answers a fault
-        WebException fault = Assert.Throws<WebException>(() => integra.FaturarPedido(token, 9001, "<obs>]]></obs>"));
+        // The service cannot read an invoice XML that is not well-formed and answers a fault
+        WebException fault = Assert.Throws<WebException>(() => integra.FaturarPedido(token, 9001, "<nfeProc><NFe>123</nfeProc>"));
 
         Assert.Equal(WebExceptionStatus.ProtocolError, fault.Status);
         Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)fault.Response).StatusCode);

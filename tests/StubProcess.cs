@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 
 /// <summary>
@@ -26,7 +27,8 @@ public sealed class StubProcess : IDisposable
             StartInfo = new ProcessStartInfo("dotnet", String.Join(" ", new[] { program }.Concat(args).Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                StandardOutputEncoding = Encoding.UTF8
             }
         };
         process.OutputDataReceived += (sender, e) =>

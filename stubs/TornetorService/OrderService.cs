@@ -74,9 +74,17 @@ namespace TornetorService
                 case "informarEstoque":
                     return Record(name, "Estoque do CNPJ " + value("cnpj") + ": " + value("itens"));
                 case "faturarPedido":
-                    return Order(value("id_pedido_parcial")) == null
-                        ? Refuse(name, "Pedido " + value("id_pedido_parcial") + " nao encontrado")
-                        : Record(name, "Pedido " + value("id_pedido_parcial") + " faturado: " + value("nf_xml"));
+                    if (Order(value("id_pedido_parcial")) == null)
+                        return Refuse(name, "Pedido " + value("id_pedido_parcial") + " nao encontrado");
+                    try
+                    {
+                        XDocument.Parse(value("nf_xml"));
+                    }
+                    catch (XmlException ex)
+                    {
+                        return Fault("SOAP-ENV:Client", "Invalid nf_xml: " + ex.Message, out code);
+                    }
+                    return Record(name, "Pedido " + value("id_pedido_parcial") + " faturado: " + value("nf_xml"));
                 case "faturarReserva":
                     return Record(name, "Reserva faturada: " + value("nf_xml"));
                 case "entregarPedido":
