@@ -91,6 +91,7 @@ namespace SELREVIK
             {
                 
                 String post_data = String.Empty;
+                ologin = new IntegraQuamerenLogin();
 
                 TornetorWebService.TornetorWebservicePortClient Servico = new TornetorWebService.TornetorWebservicePortClient("TornetorWebservicePort");
                 string uri = Servico.Endpoint.Address.Uri.OriginalString;
@@ -195,7 +196,7 @@ namespace SELREVIK
                 webrequest.Method = "POST";
                 webrequest.ContentLength = bytes.Length;
                 webrequest.Headers.Add("SOAPAction", uri + "#pegarPedidos");
-                webrequest.ContentType = "application/soap+xml; charset=utf-8";
+                webrequest.ContentType = "text/xml; charset=utf-8";
 
                 //Faz a requisição utilizado o Stream
                 var newStream = webrequest.GetRequestStream();
@@ -674,20 +675,27 @@ namespace SELREVIK
                     {
                         var reader = new StreamReader(responseData);
                         var body = reader.ReadToEnd();
-                        XmlDocument doc = new XmlDocument();
-                        doc.LoadXml(body);
+                        try
+                        {
+                            XmlDocument doc = new XmlDocument();
+                            doc.LoadXml(body);
 
-                        //
-                        // Desserializa a mensagem e remove todas as referências de tags e prefixos inválidos
-                        //
-                        string envelopeSoap = String.Empty; 
-                        XDocument xdoc = XDocument.Parse(body, LoadOptions.PreserveWhitespace);
+                            //
+                            // Desserializa a mensagem e remove todas as referências de tags e prefixos inválidos
+                            //
+                            string envelopeSoap = String.Empty; 
+                            XDocument xdoc = XDocument.Parse(body, LoadOptions.PreserveWhitespace);
 
-                        // Remove xmlns attributes
-                        xdoc.Descendants()
-                            .Attributes()
-                            .Where(a => a.IsNamespaceDeclaration)
-                            .Remove();
+                            // Remove xmlns attributes
+                            xdoc.Descendants()
+                                .Attributes()
+                                .Where(a => a.IsNamespaceDeclaration)
+                                .Remove();
+                        }
+                        catch (XmlException)
+                        {
+                            // A body that is not XML leaves the web error to be thrown as it is
+                        }
                     }
                 }
 
@@ -917,7 +925,7 @@ namespace SELREVIK
 
                 webrequest.Method = "POST";
                 webrequest.ContentLength = bytes.Length;
-                webrequest.Headers.Add("SOAPAction", uri + "#faturarPedido");
+                webrequest.Headers.Add("SOAPAction", uri + "#enviarRemessaReserva");
                 webrequest.ContentType = "text/xml; charset=utf-8";
 
                 //
