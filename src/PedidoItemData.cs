@@ -132,8 +132,8 @@ namespace SELREVIK
         }
 
         /// <summary>
-        /// Marks items as refused with the reason held in recusado and motivoRecusa. Returns true,
-        /// or throws when the database cannot be opened or the update fails.
+        /// Marks the item of pedidoId and Ean as refused with the reason held in recusado and
+        /// motivoRecusa. Returns true, or throws when the database cannot be opened or the update fails.
         /// </summary>
         public Boolean RecusarItem()
         {
@@ -148,7 +148,7 @@ namespace SELREVIK
                        SET
                           recusado= @recusado,
                           motivoRecusa=@motivoRecusa
-                     WHERE  pedidoId =@pedidoId";
+                     WHERE  pedidoId =@pedidoId AND ean =@Ean";
 
                 if (!_dataAccessLib.executeNonQuery(sql, this))
                     throw new Exception(_dataAccessLib.LastMessage);

@@ -272,18 +272,20 @@ public class PedidoDataTests : IClassFixture<SqlServerFixture>
     }
 
     [Fact]
-    public void RecusarItemRefusesTheItemsOfTheOrder()
+    public void RecusarItemRefusesOneItemOfTheOrder()
     {
         Sql("INSERT INTO ksUnidadeMedida VALUES (11, 'UN'); INSERT INTO KsFamiliaComercial VALUES (12, 'Materiais'); INSERT INTO ksFamiliaMaterial VALUES (13); INSERT INTO ksFabricante VALUES (14)");
         Sql("INSERT INTO KsItem (itemId, itemDescricao, itemInfComplementar, UnidadeMedidaId, familiaComercialId, familiaMaterialId, fabricanteId, itemControlado, codidentific) VALUES (601, 'Luva', '7891000000601', 11, 12, 13, 14, 0, 'C6')");
-        PedidoData recusado = Store(40001, 7901, "Cliente Recusa", "SP", "7891000000601");
+        PedidoData recusado = Store(40001, 7901, "Cliente Recusa", "SP", "7891000000601", "7891000000618");
         PedidoData outro = Store(40002, 7902, "Cliente Outro", "SP", "7891000000601");
 
-        Assert.True(new PedidoItemData { pedidoId = recusado.pedidoId, recusado = true, motivoRecusa = "Sem estoque" }.RecusarItem());
+        Assert.True(new PedidoItemData { pedidoId = recusado.pedidoId, Ean = "7891000000601", recusado = true, motivoRecusa = "Sem estoque" }.RecusarItem());
 
         Assert.Equal(1, Convert.ToInt32(new PedidoItemData { pedidoId = recusado.pedidoId }.ListaritensPedido().Rows[0]["recusado"]));
         Assert.Equal(0, Convert.ToInt32(new PedidoItemData { pedidoId = outro.pedidoId }.ListaritensPedido().Rows[0]["recusado"]));
-        Assert.Equal("Sem estoque", Sql("SELECT motivoRecusa FROM ksPedidoItemTornetor WHERE pedidoId = @p0", recusado.pedidoId).Rows[0][0]);
+        DataTable itens = Sql("SELECT motivoRecusa, recusado FROM ksPedidoItemTornetor WHERE pedidoId = @p0 ORDER BY ean", recusado.pedidoId);
+        Assert.Equal("Sem estoque", itens.Rows[0]["motivoRecusa"]);
+        Assert.Equal(DBNull.Value, itens.Rows[1]["recusado"]);
     }
 
     [Fact]
