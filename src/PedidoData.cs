@@ -358,15 +358,15 @@ namespace SELREVIK
                 // query is built.
                 String Estado = Endereco.Faturamento.Estado;
                 // The date range covers whole days: the start date from 00:00:00 and the end date
-                // up to 23:59:59. If FiltroPeriodoDe is set and FiltroPeriodoAte is left at its
-                // default, the range is empty. Single quotes are doubled so a name or state
-                // containing an apostrophe is matched literally. % and _ inside the name still act
-                // as LIKE wildcards.
+                // up to the next day's 00:00:00, excluded. If FiltroPeriodoDe is set and
+                // FiltroPeriodoAte is left at its default, the range is empty. Single quotes are
+                // doubled so a name or state containing an apostrophe is matched literally. % and _
+                // inside the name still act as LIKE wildcards.
                 sql = String.Format(sql,
 
                 pedidoId > 0 ? " AND pedidoId=" + pedidoId : String.Empty,
                 Pedido_parcial>0 ? " AND pedido_parcial=" + Pedido_parcial : String.Empty,
-                !FiltroPeriodoDe.Equals(DateTime.MinValue) ? " AND (PJ.pedidoData BETWEEN '" + FiltroPeriodoDe.ToString("yyyy-MM-dd 00:00:00") + "' AND '" + FiltroPeriodoAte.ToString("yyyy-MM-dd 23:59:59") + "') " : String.Empty,
+                !FiltroPeriodoDe.Equals(DateTime.MinValue) ? " AND (PJ.pedidoData >= '" + FiltroPeriodoDe.ToString("yyyy-MM-dd 00:00:00") + "' AND PJ.pedidoData < '" + FiltroPeriodoAte.AddDays(1).ToString("yyyy-MM-dd 00:00:00") + "') " : String.Empty,
                 !String.IsNullOrEmpty(Cliente.Nome) ? " AND PJ.clienteNome like '%" + Cliente.Nome.Replace("'", "''") + "%'" : String.Empty,
                  !String.IsNullOrEmpty(Estado) ? " AND PJ.EndFatEstado ='" + Estado.Replace("'", "''") + "'" : String.Empty
                     );
