@@ -90,7 +90,6 @@ namespace SELREVIK
             try
             {
                 
-                String post_data = String.Empty;
                 ologin = new IntegraQuamerenLogin();
 
                 TornetorWebService.TornetorWebservicePortClient Servico = new TornetorWebService.TornetorWebservicePortClient("TornetorWebservicePort");
@@ -171,8 +170,6 @@ namespace SELREVIK
         {
             try
             {
-                String post_data = String.Empty;
-
                 TornetorWebService.TornetorWebservicePortClient Servico = new TornetorWebService.TornetorWebservicePortClient("TornetorWebservicePort");
                 string uri = Servico.Endpoint.Address.Uri.OriginalString;
 
@@ -216,7 +213,6 @@ namespace SELREVIK
                 //
                 // Desserializa a mensagem e remove todas as referências de tags e prefixos inválidos
                 //
-                XmlDocument doc = new XmlDocument();
                 XDocument xdoc = XDocument.Parse(sReturnString, LoadOptions.PreserveWhitespace);
  
                 // Remove xmlns attributes
@@ -299,7 +295,6 @@ namespace SELREVIK
                     
                     //Itens do Pedido
                     PedidoItemData oPedidoItem = new PedidoItemData();
-                    List<PedidoItemData> Itens = new List<PedidoItemData>();
 
                     oPedido.Itens = new PedidoItemData[OEnvelope.Body.PegarPedidosResponse.Return.Pedidos.Item[i].Itens.Item.Count];
     
@@ -341,8 +336,6 @@ namespace SELREVIK
         /// <returns></returns>
         public IntegraTornetorAceitarPedido AceitarPedido(String Token, int id_pedido_parcial, String Aceite, int numPedidoDistribuidor, String Motivo)
         {
-            String post_data = String.Empty;
-
             TornetorWebService.TornetorWebservicePortClient Servico = new TornetorWebService.TornetorWebservicePortClient("TornetorWebservicePort");
             string uri = Servico.Endpoint.Address.Uri.OriginalString;
 
@@ -423,8 +416,6 @@ namespace SELREVIK
         /// <returns></returns>
         public IntegraTornetorRecusarItens RecusarItens(String Token, int id_pedido_parcial, String EAN, String Motivo)
         {
-            String post_data = String.Empty;
-
             TornetorWebService.TornetorWebservicePortClient Servico = new TornetorWebService.TornetorWebservicePortClient("TornetorWebservicePort");
             string uri = Servico.Endpoint.Address.Uri.OriginalString;
 
@@ -506,8 +497,6 @@ namespace SELREVIK
         {
             try
             {
-                String post_data = String.Empty;
-
                 TornetorWebService.TornetorWebservicePortClient Servico = new TornetorWebService.TornetorWebservicePortClient("TornetorWebservicePort");
                 string uri = Servico.Endpoint.Address.Uri.OriginalString;
 
@@ -597,8 +586,6 @@ namespace SELREVIK
         {
             try
             {
-                String post_data = String.Empty;
-
                 TornetorWebService.TornetorWebservicePortClient Servico = new TornetorWebService.TornetorWebservicePortClient("TornetorWebservicePort");
                 string uri = Servico.Endpoint.Address.Uri.OriginalString;
 
@@ -683,7 +670,6 @@ namespace SELREVIK
                             //
                             // Desserializa a mensagem e remove todas as referências de tags e prefixos inválidos
                             //
-                            string envelopeSoap = String.Empty; 
                             XDocument xdoc = XDocument.Parse(body, LoadOptions.PreserveWhitespace);
 
                             // Remove xmlns attributes
@@ -714,8 +700,6 @@ namespace SELREVIK
         {
             try
             {
-                String post_data = String.Empty;
-
                 TornetorWebService.TornetorWebservicePortClient Servico = new TornetorWebService.TornetorWebservicePortClient("TornetorWebservicePort");
                 string uri = Servico.Endpoint.Address.Uri.OriginalString;
 
@@ -802,8 +786,6 @@ namespace SELREVIK
         {
             try
             {
-                String post_data = String.Empty;
-
                 TornetorWebService.TornetorWebservicePortClient Servico = new TornetorWebService.TornetorWebservicePortClient("TornetorWebservicePort");
                 string uri = Servico.Endpoint.Address.Uri.OriginalString;
 
@@ -893,8 +875,6 @@ namespace SELREVIK
         {
             try
             {
-                String post_data = String.Empty;
-
                 TornetorWebService.TornetorWebservicePortClient Servico = new TornetorWebService.TornetorWebservicePortClient("TornetorWebservicePort");
                 string uri = Servico.Endpoint.Address.Uri.OriginalString;
 
@@ -965,7 +945,7 @@ namespace SELREVIK
             }
             catch (Exception ex)
             {
-                throw ex; ;
+                throw ex;
             }
         }
 #endregion
